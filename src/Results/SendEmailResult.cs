@@ -15,7 +15,7 @@ namespace MailChimpAmazon.SES.Results {
         public string status { get; set; }
 
         public override string ToString() {
-            return string.Format("message_id: {0}, aws_code {1}:, msg: {2}, status: {3}", message_id, aws_code, msg, status);
+            return string.Format("message_id: {0}, aws_code: {1}, msg: {2}, status: {3}", message_id, aws_code, msg, status);
         }
     }
 }
