@@ -44,7 +44,8 @@ namespace MailChimpAmazon.SES {
                         var match = regex.Match(Key);
 
                         string dataCenter = match.Groups[1].Value;
-                        _apiUrl = string.Format(ApiUrlTemplate, dataCenter);
+                        // SES_API_URL, when set, points the calls at another host.
+                        _apiUrl = string.Format(Environment.GetEnvironmentVariable("SES_API_URL") ?? ApiUrlTemplate, dataCenter);
                     } catch (Exception e) {
                         // A null key makes Regex.Match throw. That failure is rethrown with the
                         // original as inner exception.
