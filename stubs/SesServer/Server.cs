@@ -48,7 +48,9 @@ namespace SesServer {
                 try {
                     while (true)
                         Handle(_listener.GetContext());
-                } catch (Exception) when (!_listener.IsListening) { }
+                } catch (HttpListenerException) {
+                    // Stop closed the listener.
+                }
             }) { IsBackground = true }.Start();
         }
 
