@@ -85,7 +85,7 @@ namespace SesServer {
                 case "1.0/ListVerifiedEmailAddresses":
                     return (200, new { email_addresses = Verified });
                 case "1.0/GetSendQuota":
-                    return (200, new { daily_quota = _dailyQuota, max_send_rate = _maxSendRate, sent_last_24_hours = Sends.Count(s => s.Time > now.AddDays(-1)) });
+                    return (200, new { daily_quota = _dailyQuota, max_send_rate = _maxSendRate, sent_last_24_hours = SentSince(now.AddDays(-1)) });
                 case "1.0/GetSendStatistics":
                     return (200, Sends.Select(s => (s.Time, Attempts: s.To.Length, Rejects: 0))
                         .Concat(Rejected.Select(time => (Time: time, Attempts: 0, Rejects: 1)))
@@ -109,7 +109,7 @@ namespace SesServer {
                 Rejected.Add(now);
                 return (400, new { aws_code = "MessageRejected", msg = "Email address is not verified: " + from });
             }
-            if (Sends.Count(s => s.Time > now.AddSeconds(-1)) >= _maxSendRate || Sends.Count(s => s.Time > now.AddDays(-1)) >= _dailyQuota)
+            if (SentSince(now.AddSeconds(-1)) >= _maxSendRate || SentSince(now.AddDays(-1)) >= _dailyQuota)
                 return (400, new { aws_code = "Throttling", msg = "Maximum sending rate exceeded" });
             var sent = new Sent(now, from,
                 Indexed(p, "message[to_email]").Select((email, i) => (p[$"message[to_name][{i}]"], email)).ToArray(),
@@ -118,6 +118,10 @@ namespace SesServer {
             Sends.Add(sent);
             Console.WriteLine($"Sent '{sent.Subject}' from {from} to {string.Join(", ", sent.To.Select(t => t.Email))}");
             return (200, new { message_id = Guid.NewGuid().ToString("N"), status = "sent" });
+        }
+
+        private int SentSince(DateTime time) {
+            return Sends.Count(s => s.Time > time);
         }
 
         private static string[] Indexed(NameValueCollection p, string name) {
