@@ -38,9 +38,8 @@ namespace MailChimpAmazon.SES {
                 // cannot go out of step with it.
                 if (_apiUrl == null) {
                     try {
-                        // Matches only a single digit directly after "-us" at the very end of the
-                        // key.
-                        var regex = new Regex("-us([0-9])$");
+                        // Matches the digits directly after "-us" at the very end of the key.
+                        var regex = new Regex("-us([0-9]+)$");
                         var match = regex.Match(Key);
 
                         string dataCenter = match.Groups[1].Value;

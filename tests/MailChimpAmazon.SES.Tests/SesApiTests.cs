@@ -16,17 +16,18 @@ namespace MailChimpAmazon.SES.Tests {
     public class SesApiTests : IDisposable {
         private const string Key = "0123456789abcdef-us1";
         private readonly Server _server;
+        private readonly int _port;
         private readonly SesApi _api = new SesApi(Key);
         private readonly EmailAddress _ann = new EmailAddress("Ann", "ann@example.com");
 
         public SesApiTests() {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            _server = new Server(string.Format("http://127.0.0.1:{0}/us1/", port), Key);
+            _server = new Server(string.Format("http://127.0.0.1:{0}/us1/", _port), Key);
             _server.Start();
-            Environment.SetEnvironmentVariable("SES_API_URL", string.Format("http://127.0.0.1:{0}/us{{0}}/1.0/", port));
+            Environment.SetEnvironmentVariable("SES_API_URL", string.Format("http://127.0.0.1:{0}/us{{0}}/1.0/", _port));
         }
 
         public void Dispose() {
@@ -75,6 +76,15 @@ namespace MailChimpAmazon.SES.Tests {
             Assert.Equal(200, quota.daily_quota);
             Assert.Equal(1, quota.max_send_rate);
             Assert.Equal(1, quota.sent_last_24_hours);
+
+            // A two-digit data center is reached at its own host.
+            var us12 = new Server(string.Format("http://127.0.0.1:{0}/us12/", _port), "0123456789abcdef-us12");
+            us12.Start();
+            try {
+                Assert.Equal(0, new SesApi("0123456789abcdef-us12").GetSendQuota().sent_last_24_hours);
+            } finally {
+                us12.Stop();
+            }
         }
 
         [Fact]
