@@ -48,7 +48,7 @@ namespace SesServer {
                 try {
                     while (true)
                         Handle(_listener.GetContext());
-                } catch (HttpListenerException) {
+                } catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException) {
                     // Stop closed the listener.
                 }
             }) { IsBackground = true }.Start();
