@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using System.Xml.Serialization;
 
 using Hammock;
 using Hammock.Serialization;
@@ -75,9 +74,6 @@ namespace MailChimpAmazon.SES {
                 // Built lazily on first call, so the key is only parsed when a request is actually
                 // made. The same client then serves every later call.
                 if (_restClient == null) {
-                    var ns = new XmlSerializerNamespaces();
-                    ns.Add(string.Empty, string.Empty);
-
                     // One JSON serializer instance both writes requests and reads responses into
                     // the result classes.
                     var serializer = new HammockDataContractJsonSerializer();
