@@ -64,7 +64,7 @@ namespace MailChimpAmazon.SES {
             Key = key;
         }
 
-        private Hammock.RestClient _restClient;
+        private RestClient _restClient;
 
         /// <summary>
         /// REST client used to build and execute AWS SES API Calls
@@ -105,9 +105,7 @@ namespace MailChimpAmazon.SES {
             // Throws ApiException only when the response carries an inner exception. Otherwise the
             // deserialized entity is returned as is.
             checkForError(response);
-            var result = response.ContentEntity;
-
-            return result;
+            return response.ContentEntity;
         }
         
 
@@ -120,9 +118,7 @@ namespace MailChimpAmazon.SES {
             var request = CreateRequest("GetSendStatistics");
             var response = client.Request<IEnumerable<GetSendStatisticsResult>>(request);
             checkForError(response);
-            var result = response.ContentEntity;
-
-            return result;
+            return response.ContentEntity;
         }
 
         /// <summary>
@@ -233,9 +229,7 @@ namespace MailChimpAmazon.SES {
             var request = CreateRequest("ListVerifiedEmailAddresses");
             var response = client.Request<ListVerifiedEmailAddressesResult>(request);
             checkForError(response);
-            var result = response.ContentEntity;
-
-            return result;
+            return response.ContentEntity;
         }
 
         /// <summary>
